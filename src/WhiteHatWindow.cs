@@ -118,8 +118,10 @@ internal sealed class WhiteHatWindow : Form {
         // Disposes the browser control when the window closes.
         FormClosed += delegate { web.Dispose(); };
     }
+    // Mono's shell execute on Linux fails for a URL before it reaches xdg-open, so there xdg-open is
+    // called directly, with the URL quoted as one argument.
     private static void OpenExternal(string value) {
-        Uri uri; if(Uri.TryCreate(value, UriKind.Absolute, out uri) && (uri.Scheme == "https" || uri.Scheme == "http")) Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+        Uri uri; if(Uri.TryCreate(value, UriKind.Absolute, out uri) && (uri.Scheme == "https" || uri.Scheme == "http")) Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + uri.AbsoluteUri + "\"") : new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
     }
     async void SmokeTest(object sender, CoreWebView2NavigationCompletedEventArgs e) {
         try {
