@@ -74,8 +74,7 @@ namespace Microsoft.Web.WebView2.Core {
             if (ok) {
                 document = await context.OpenAsync(r => r.Content(response.Content, true).Address(uri));
                 // AngleSharp.Js gives body no innerText and the page no localStorage: both are added here.
-                Engine().SetValue("localStorage", storage);
-                Engine().Execute("Object.defineProperty(Object.getPrototypeOf(document.body),'innerText',{get(){return this.textContent}})");
+                Engine().SetValue("localStorage", storage).Execute("Object.defineProperty(Object.getPrototypeOf(document.body),'innerText',{get(){return this.textContent}})");
                 Show();
                 DOMContentLoaded?.Invoke(this, EventArgs.Empty);
             }
