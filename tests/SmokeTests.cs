@@ -44,8 +44,9 @@ public class SmokeTests {
             File.WriteAllText(Path.Combine(d, "app-0505fd20e5ad/site/index.html"), "<title>Kept</title><p>Leaderboard</p>");
         });
         Assert.Equal(0, exitCode);
-        Assert.Equal("Kept", Result(dir).GetProperty("title").GetString());
-        Assert.False(Result(dir).GetProperty("hero").GetBoolean());
+        var result = Result(dir);
+        Assert.Equal("Kept", result.GetProperty("title").GetString());
+        Assert.False(result.GetProperty("hero").GetBoolean());
     }
 
     [Fact] public void FailedStartWritesTheError() {

@@ -92,8 +92,9 @@ namespace Microsoft.Web.WebView2.Core {
                     var label = new LinkLabel { Text = Plain(link.TextContent), AutoSize = true };
                     label.LinkClicked += delegate { Follow(link.Href, link.Target == "_blank"); };
                     page.Controls.Add(label);
-                } else if (node.NodeType == NodeType.Text && node.ParentElement.Closest("a[href]") == null && Plain(node.TextContent) != "") {
-                    page.Controls.Add(new Label { Text = Plain(node.TextContent), AutoSize = true, MaximumSize = new Size(view.ClientSize.Width - 48, 0) });
+                } else if (node.NodeType == NodeType.Text && node.ParentElement.Closest("a[href]") == null) {
+                    string text = Plain(node.TextContent);
+                    if (text != "") page.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(view.ClientSize.Width - 48, 0) });
                 }
             }
             while (view.Controls.Count > 0) view.Controls[0].Dispose();
